@@ -145,6 +145,11 @@ namespace Episerver.Marketing.Connector.Pardot
             return _pardotService.Login(InstanceId);
         }
 
+        internal bool TestCredentials(ConnectorCredentials credentials)
+        {
+            return _pardotService.Login(credentials);
+        }
+
         /// <summary>
         /// Every failure from the service, including a parse error or a missing "id" key, is
         /// rethrown as EntityNotFoundException. An empty result gives back an EntityProfile with no

@@ -20,9 +20,9 @@ namespace Episerver.Marketing.Connector.Pardot.Services.DataClasses
         public string Id { get; set; }
 
         /// <summary>
-        /// This property is bound from "token_type", not from an access token field.
+        /// The OAuth access token, bound from "access_token".
         /// </summary>
-        [JsonPropertyName("token_type")]
+        [JsonPropertyName("access_token")]
         public string Access_Token { get; set; }
 
         [JsonPropertyName("instance_url")]
