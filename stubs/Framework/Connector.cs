@@ -152,6 +152,16 @@ namespace Episerver.Marketing.Connector.Framework.Data
     }
 }
 
+namespace Episerver.Marketing.Connector.Internal
+{
+    public class BaseConnectorModel
+    {
+        public Guid ConnectorId { get; set; }
+        public Guid ConnectorInstanceId { get; set; }
+        public string ConnectorName { get; set; }
+    }
+}
+
 namespace Episerver.Marketing.Connector.Common.Exceptions
 {
     public class EntityNotFoundException : Exception

@@ -51,13 +51,6 @@ namespace Episerver.Marketing.Connector.Internal
         }
     }
 
-    public class BaseConnectorModel
-    {
-        public Guid ConnectorId { get; set; }
-        public Guid ConnectorInstanceId { get; set; }
-        public string ConnectorName { get; set; }
-    }
-
     /// <summary>Refuses a POST whose antiforgery token is missing or wrong with 400.</summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
     public class ValidateAntiForgeryReleaseTokenAttribute : Attribute, IAsyncAuthorizationFilter

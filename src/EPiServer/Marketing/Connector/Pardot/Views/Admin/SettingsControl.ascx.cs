@@ -501,14 +501,14 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
             }
 
             // Check to see if name is somewhat acceptable
-            if (!IsConnectorNameValid(uxConnectorName.Text, out isValid, out errorMessage))
+            if (!IsConnectorNameValid(uxConnectorName.Text, out bool isNameValid, out errorMessage))
             {
                 // When the name check fails, its message replaces the required marker, so it takes
                 // precedence over the blank-name text.
                 uxConnectorNameRequired.Text = errorMessage;
             }
 
-            return isValid;
+            return isValid && isNameValid;
         }
 
         /// <summary>
