@@ -80,6 +80,17 @@ namespace Episerver.Marketing.Connector.Framework
         }
     }
 
+    public static class MarketingConnectorManagerExtensions
+    {
+        /// <summary>Whether another instance of the same connector already uses the name.</summary>
+        public static bool IsConnectorNameTaken(this IMarketingConnectorManager manager, Guid connectorId, Guid instanceId, string name)
+        {
+            return manager.GetAllConnectorCredentials().Any(c => c.ConnectorId == connectorId
+                && c.ConnectorInstanceId != instanceId
+                && string.Equals(c.ConnectorName?.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
     [InitializableModule]
     public class MarketingConnectorInitialization : IConfigurableModule
     {

@@ -1,7 +1,6 @@
 // Stand-in for the marketing connector framework's MVC parts that a connector's settings form
 // builds on, and the CMS's translation helper for views.
 using System;
-using System.Linq;
 using System.Threading.Tasks;
 using EPiServer.Framework.Localization;
 using Episerver.Marketing.Connector.Framework;
@@ -39,9 +38,7 @@ namespace Episerver.Marketing.Connector.Internal
         /// </summary>
         protected bool IsConnectorNameValid(ConnectorCredentials credentials, ref string error)
         {
-            var taken = _marketingConnectorManager.GetAllConnectorCredentials().Any(c => c.ConnectorId == credentials.ConnectorId
-                && c.ConnectorInstanceId != credentials.ConnectorInstanceId
-                && string.Equals(c.ConnectorName?.Trim(), credentials.ConnectorName.Trim(), StringComparison.OrdinalIgnoreCase));
+            var taken = _marketingConnectorManager.IsConnectorNameTaken(credentials.ConnectorId, credentials.ConnectorInstanceId, credentials.ConnectorName);
             if (taken)
             {
                 error = _localizationService.GetString("/episerver/marketing/connectors/common/nameexists", "A connector with this name already exists.");

@@ -2,7 +2,6 @@
 // settings screen: the page starts the plug-in's modules once and hosts a connector's settings
 // control for the instance named by ?instanceId=.
 using System;
-using System.Linq;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
@@ -46,9 +45,7 @@ namespace Episerver.Marketing.Connector.Framework.UI
         /// <summary>A name is valid when no other instance of the same connector already uses it.</summary>
         protected bool IsConnectorNameValid(string name, out bool isValid, out string errorMessage)
         {
-            isValid = !new MarketingConnectorManager().GetAllConnectorCredentials().Any(c => c.ConnectorId == Connector.Id
-                && c.ConnectorInstanceId != Connector.InstanceId
-                && string.Equals(c.ConnectorName?.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase));
+            isValid = !new MarketingConnectorManager().IsConnectorNameTaken(Connector.Id, Connector.InstanceId, name);
             errorMessage = isValid ? string.Empty : "A connector with this name already exists.";
             return isValid;
         }
