@@ -101,9 +101,9 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
 
         /// <summary>
         /// Runs after postback event handlers such as SaveClick, so the form is rebound from stored
-        /// data after a save attempt. Any exception from loading or binding is swallowed, so
-        /// SetData simply stops at the failing step and the controls it had not reached yet keep
-        /// their earlier state.
+        /// data after a save attempt. An exception from loading or binding stops SetData at the
+        /// failing step, the controls it had not reached yet keep their earlier state, and its
+        /// message is shown above the form, as a failed save shows its own.
         /// </summary>
         protected override void OnPreRender(EventArgs e)
         {
@@ -112,10 +112,14 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
             try
             {
                 // The cast yields null if Connector is not a PardotConnector. SetData then throws
-                // on its first use of the connector, and the empty catch ignores it.
+                // on its first use of the connector, and the catch shows that error.
                 SetData(Connector as PardotConnector);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                pErrorMessage.Visible = true;
+                pErrorMessage.InnerText = ex.Message;
+            }
         }
 
         /// <summary>
@@ -325,16 +329,18 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
                         uxPardotBusinessUnitId.Text = currentCrendentials.CredentialFields[pardotBusinessUnitId].ToString();
                     }
 
+                    // Older records may have no consumer key or secret, which then count as empty
+                    // text, as on first load.
                     if (String.IsNullOrWhiteSpace(uxConsumerKey.Text)
-                        || uxConsumerKey.Text == currentCrendentials.CredentialFields[consumerKey].ToString())
+                        || uxConsumerKey.Text == (currentCrendentials.CredentialFields.ContainsKey(consumerKey) ? currentCrendentials.CredentialFields[consumerKey].ToString() : String.Empty))
                     {
-                        uxConsumerKey.Text = currentCrendentials.CredentialFields[consumerKey].ToString();
+                        uxConsumerKey.Text = currentCrendentials.CredentialFields.ContainsKey(consumerKey) ? currentCrendentials.CredentialFields[consumerKey].ToString() : String.Empty;
                     }
 
                     if (String.IsNullOrWhiteSpace(uxConsumerSecret.Text)
-                        || uxConsumerSecret.Text == currentCrendentials.CredentialFields[consumerSecret].ToString())
+                        || uxConsumerSecret.Text == (currentCrendentials.CredentialFields.ContainsKey(consumerSecret) ? currentCrendentials.CredentialFields[consumerSecret].ToString() : String.Empty))
                     {
-                        uxConsumerSecret.Text = currentCrendentials.CredentialFields[consumerSecret].ToString();
+                        uxConsumerSecret.Text = currentCrendentials.CredentialFields.ContainsKey(consumerSecret) ? currentCrendentials.CredentialFields[consumerSecret].ToString() : String.Empty;
                     }
 
                     // The heading appends the name currently in the box, and uses connector.Name
