@@ -329,18 +329,18 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
                         uxPardotBusinessUnitId.Text = currentCrendentials.CredentialFields[pardotBusinessUnitId].ToString();
                     }
 
-                    // Older records may have no consumer key or secret, which then count as empty
-                    // text, as on first load.
+                    // Older records may have no consumer key or secret. GetStringValue reads a
+                    // missing entry as null, which the box shows as empty text, as on first load.
                     if (String.IsNullOrWhiteSpace(uxConsumerKey.Text)
-                        || uxConsumerKey.Text == (currentCrendentials.CredentialFields.ContainsKey(consumerKey) ? currentCrendentials.CredentialFields[consumerKey].ToString() : String.Empty))
+                        || uxConsumerKey.Text == currentCrendentials.GetStringValue(consumerKey))
                     {
-                        uxConsumerKey.Text = currentCrendentials.CredentialFields.ContainsKey(consumerKey) ? currentCrendentials.CredentialFields[consumerKey].ToString() : String.Empty;
+                        uxConsumerKey.Text = currentCrendentials.GetStringValue(consumerKey);
                     }
 
                     if (String.IsNullOrWhiteSpace(uxConsumerSecret.Text)
-                        || uxConsumerSecret.Text == (currentCrendentials.CredentialFields.ContainsKey(consumerSecret) ? currentCrendentials.CredentialFields[consumerSecret].ToString() : String.Empty))
+                        || uxConsumerSecret.Text == currentCrendentials.GetStringValue(consumerSecret))
                     {
-                        uxConsumerSecret.Text = currentCrendentials.CredentialFields.ContainsKey(consumerSecret) ? currentCrendentials.CredentialFields[consumerSecret].ToString() : String.Empty;
+                        uxConsumerSecret.Text = currentCrendentials.GetStringValue(consumerSecret);
                     }
 
                     // The heading appends the name currently in the box, and uses connector.Name
