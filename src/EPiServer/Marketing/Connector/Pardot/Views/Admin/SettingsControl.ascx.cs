@@ -2,8 +2,8 @@
  * Drives the connector credentials form: on each render it loads any stored credential record for
  * the connector instance into the inputs, and on save it validates the inputs, builds or updates
  * that record, checks it against the service and stores it. SetData, called from OnPreRender,
- * fills the currentCrendentials field and the controls; SaveClick, HasValidFields,
- * IsNewCredentials and IsCurrentCrendentialsModified then read that field and the controls.
+ * fills the currentCredentials field and the controls; SaveClick, HasValidFields,
+ * IsNewCredentials and IsCurrentCredentialsModified then read that field and the controls.
  * Credentials are kept as a key/value map whose keys are the private string fields below, and the
  * dropdowns store their choice as the selected value strings such as "true" or "false". A record
  * is only passed to SaveConnectorCredentials when it is new or differs from the inputs, and only
@@ -36,7 +36,7 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
         /// this control instance, so each request starts with it null until something in this class
         /// assigns it.
         /// </summary>
-        private ConnectorCredentials currentCrendentials;
+        private ConnectorCredentials currentCredentials;
         /// <summary>
         /// Keys into CredentialFields. Stored records are read and written under these exact names,
         /// so renaming one means existing records no longer have an entry under it, and the direct
@@ -165,7 +165,7 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
 
                         // The connector name and identity come from the name input and the
                         // connector. This code sets them only when a record is first created.
-                        currentCrendentials = new ConnectorCredentials
+                        currentCredentials = new ConnectorCredentials
                         {
                             ConnectorName = uxConnectorName.Text,
                             ConnectorId = Connector.Id,
@@ -175,22 +175,22 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
 
                         shouldAttemptSave = true;
                     }
-                    else if (IsCurrentCrendentialsModified())
+                    else if (IsCurrentCredentialsModified())
                     {
                         // Every credential key is overwritten from the inputs, not just the
                         // changed ones. Assigning through the indexer also adds the account-type
                         // keys that older records lack.
-                        currentCrendentials.CredentialFields[email] = uxEmail.Text;
-                        currentCrendentials.CredentialFields[password] = uxPassword.Text;
-                        currentCrendentials.CredentialFields[token] = uxToken.Text;
-                        currentCrendentials.CredentialFields[pardotBusinessUnitId] = uxPardotBusinessUnitId.Text;
-                        currentCrendentials.CredentialFields[apiVersion] = uxApiVersion.SelectedValue;
-                        currentCrendentials.CredentialFields[updateEntity] = uxUpdateEntity.SelectedValue;
+                        currentCredentials.CredentialFields[email] = uxEmail.Text;
+                        currentCredentials.CredentialFields[password] = uxPassword.Text;
+                        currentCredentials.CredentialFields[token] = uxToken.Text;
+                        currentCredentials.CredentialFields[pardotBusinessUnitId] = uxPardotBusinessUnitId.Text;
+                        currentCredentials.CredentialFields[apiVersion] = uxApiVersion.SelectedValue;
+                        currentCredentials.CredentialFields[updateEntity] = uxUpdateEntity.SelectedValue;
 
-                        currentCrendentials.CredentialFields[consumerKey] = uxConsumerKey.Text;
-                        currentCrendentials.CredentialFields[consumerSecret] = uxConsumerSecret.Text;
-                        currentCrendentials.CredentialFields[salesforceAccountType] = uxSalesforceAccountType.SelectedValue;
-                        currentCrendentials.CredentialFields[pardotAccountType] = uxPardotAccountType.SelectedValue;
+                        currentCredentials.CredentialFields[consumerKey] = uxConsumerKey.Text;
+                        currentCredentials.CredentialFields[consumerSecret] = uxConsumerSecret.Text;
+                        currentCredentials.CredentialFields[salesforceAccountType] = uxSalesforceAccountType.SelectedValue;
+                        currentCredentials.CredentialFields[pardotAccountType] = uxPardotAccountType.SelectedValue;
 
                         shouldAttemptSave = true;
                     }
@@ -202,11 +202,11 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
                         // The record is checked against the service before it is stored. A
                         // rejected login skips SaveConnectorCredentials and shows the
                         // authentication error instead.
-                        if ((Connector as PardotConnector).TestCredentials(currentCrendentials))
+                        if ((Connector as PardotConnector).TestCredentials(currentCredentials))
                         {
                             var manager = new MarketingConnectorManager();
 
-                            if (manager.SaveConnectorCredentials(currentCrendentials))
+                            if (manager.SaveConnectorCredentials(currentCredentials))
                             {
                                 pStatusMessage.InnerText = LocalizationService.Current.GetString("/episerver/pardot/admin/savesuccessfull");
                                 pStatusMessage.Visible = true;
@@ -279,17 +279,17 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
 
             var manager = new MarketingConnectorManager();
 
-            // Find currentCrendentials (based on the connector instance ID)
+            // Find currentCredentials (based on the connector instance ID)
             if (connector.InstanceId != Guid.Empty)
             {
                 // A lookup is made only when the instance ID is not empty. Otherwise
-                // currentCrendentials keeps whatever value it already has.
-                currentCrendentials = manager.GetConnectorCredentials(connector.Id.ToString(), connector.InstanceId.ToString());
+                // currentCredentials keeps whatever value it already has.
+                currentCredentials = manager.GetConnectorCredentials(connector.Id.ToString(), connector.InstanceId.ToString());
             }
 
-            // Populate fields with currentCrendentials.  This can't be done in initial properties because there isn't a good point 
+            // Populate fields with currentCredentials.  This can't be done in initial properties because there isn't a good point 
             // to populate from SQL while then binding in the ascx.cs class
-            if (currentCrendentials != null)
+            if (currentCredentials != null)
             {
                 // On postback the inputs already hold what the user submitted, so each text box is
                 // only reset to the stored value when it is blank or already equals that value.
@@ -306,41 +306,41 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
                     }
 
                     if (String.IsNullOrWhiteSpace(uxEmail.Text)
-                        || uxEmail.Text == currentCrendentials.CredentialFields[email].ToString())
+                        || uxEmail.Text == currentCredentials.CredentialFields[email].ToString())
                     {
-                        uxEmail.Text = currentCrendentials.CredentialFields[email].ToString();
+                        uxEmail.Text = currentCredentials.CredentialFields[email].ToString();
                     }
 
                     if (String.IsNullOrWhiteSpace(uxPassword.Text)
-                        || uxPassword.Text == currentCrendentials.CredentialFields[password].ToString())
+                        || uxPassword.Text == currentCredentials.CredentialFields[password].ToString())
                     {
-                        uxPassword.Text = currentCrendentials.CredentialFields[password].ToString();
+                        uxPassword.Text = currentCredentials.CredentialFields[password].ToString();
                     }
 
                     if (String.IsNullOrWhiteSpace(uxToken.Text)
-                        || uxToken.Text == currentCrendentials.CredentialFields[token].ToString())
+                        || uxToken.Text == currentCredentials.CredentialFields[token].ToString())
                     {
-                        uxToken.Text = currentCrendentials.CredentialFields[token].ToString();
+                        uxToken.Text = currentCredentials.CredentialFields[token].ToString();
                     }
 
                     if (String.IsNullOrWhiteSpace(uxPardotBusinessUnitId.Text)
-                        || uxPardotBusinessUnitId.Text == currentCrendentials.CredentialFields[pardotBusinessUnitId].ToString())
+                        || uxPardotBusinessUnitId.Text == currentCredentials.CredentialFields[pardotBusinessUnitId].ToString())
                     {
-                        uxPardotBusinessUnitId.Text = currentCrendentials.CredentialFields[pardotBusinessUnitId].ToString();
+                        uxPardotBusinessUnitId.Text = currentCredentials.CredentialFields[pardotBusinessUnitId].ToString();
                     }
 
                     // Older records may have no consumer key or secret. GetStringValue reads a
                     // missing entry as null, which the box shows as empty text, as on first load.
                     if (String.IsNullOrWhiteSpace(uxConsumerKey.Text)
-                        || uxConsumerKey.Text == currentCrendentials.GetStringValue(consumerKey))
+                        || uxConsumerKey.Text == currentCredentials.GetStringValue(consumerKey))
                     {
-                        uxConsumerKey.Text = currentCrendentials.GetStringValue(consumerKey);
+                        uxConsumerKey.Text = currentCredentials.GetStringValue(consumerKey);
                     }
 
                     if (String.IsNullOrWhiteSpace(uxConsumerSecret.Text)
-                        || uxConsumerSecret.Text == currentCrendentials.GetStringValue(consumerSecret))
+                        || uxConsumerSecret.Text == currentCredentials.GetStringValue(consumerSecret))
                     {
-                        uxConsumerSecret.Text = currentCrendentials.GetStringValue(consumerSecret);
+                        uxConsumerSecret.Text = currentCredentials.GetStringValue(consumerSecret);
                     }
 
                     // The heading appends the name currently in the box, and uses connector.Name
@@ -358,15 +358,15 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
                 {
                     // On first load the stored record is copied into the inputs. The consumer key
                     // and secret default to empty text when the record has no entry for them.
-                    uxConnectorName.Text = currentCrendentials.ConnectorName;
-                    uxEmail.Text = currentCrendentials.CredentialFields[email].ToString();
-                    uxPassword.Text = currentCrendentials.CredentialFields[password].ToString();
-                    uxToken.Text = currentCrendentials.CredentialFields[token].ToString();
-                    uxPardotBusinessUnitId.Text = currentCrendentials.CredentialFields[pardotBusinessUnitId].ToString();
-                    uxConsumerKey.Text = currentCrendentials.CredentialFields.ContainsKey(consumerKey) ? currentCrendentials.CredentialFields[consumerKey].ToString() : String.Empty;
-                    uxConsumerSecret.Text = currentCrendentials.CredentialFields.ContainsKey(consumerSecret) ? currentCrendentials.CredentialFields[consumerSecret].ToString() : String.Empty;
+                    uxConnectorName.Text = currentCredentials.ConnectorName;
+                    uxEmail.Text = currentCredentials.CredentialFields[email].ToString();
+                    uxPassword.Text = currentCredentials.CredentialFields[password].ToString();
+                    uxToken.Text = currentCredentials.CredentialFields[token].ToString();
+                    uxPardotBusinessUnitId.Text = currentCredentials.CredentialFields[pardotBusinessUnitId].ToString();
+                    uxConsumerKey.Text = currentCredentials.CredentialFields.ContainsKey(consumerKey) ? currentCredentials.CredentialFields[consumerKey].ToString() : String.Empty;
+                    uxConsumerSecret.Text = currentCredentials.CredentialFields.ContainsKey(consumerSecret) ? currentCredentials.CredentialFields[consumerSecret].ToString() : String.Empty;
 
-                    controlDescription.InnerText = LocalizationService.Current.GetString("/episerver/pardot/admin/controldescription") + " " + currentCrendentials.ConnectorName;
+                    controlDescription.InnerText = LocalizationService.Current.GetString("/episerver/pardot/admin/controldescription") + " " + currentCredentials.ConnectorName;
                 }
 
                 // Special parsing for boolean
@@ -376,9 +376,9 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
                 // update-mode key selects "true" and missing account-type keys select "false". The
                 // stored string must equal one of the item values, or ASP.NET rejects the
                 // assignment.
-                if (currentCrendentials.CredentialFields.TryGetValue(updateEntity, out outValue))
+                if (currentCredentials.CredentialFields.TryGetValue(updateEntity, out outValue))
                 {
-                    uxUpdateEntity.SelectedValue = currentCrendentials.CredentialFields[updateEntity].ToString();
+                    uxUpdateEntity.SelectedValue = currentCredentials.CredentialFields[updateEntity].ToString();
                 }
                 else
                 {
@@ -386,18 +386,18 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
                 }
 
 
-                if (currentCrendentials.CredentialFields.TryGetValue(salesforceAccountType, out outValue))
+                if (currentCredentials.CredentialFields.TryGetValue(salesforceAccountType, out outValue))
                 {
-                    uxSalesforceAccountType.SelectedValue = currentCrendentials.CredentialFields[salesforceAccountType].ToString();
+                    uxSalesforceAccountType.SelectedValue = currentCredentials.CredentialFields[salesforceAccountType].ToString();
                 }
                 else
                 {
                     uxSalesforceAccountType.SelectedValue = "false"; // Backward compatibility
                 }
 
-                if (currentCrendentials.CredentialFields.TryGetValue(pardotAccountType, out outValue))
+                if (currentCredentials.CredentialFields.TryGetValue(pardotAccountType, out outValue))
                 {
-                    uxPardotAccountType.SelectedValue = currentCrendentials.CredentialFields[pardotAccountType].ToString();
+                    uxPardotAccountType.SelectedValue = currentCredentials.CredentialFields[pardotAccountType].ToString();
                 }
                 else
                 {
@@ -406,7 +406,7 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
 
                 // The API version is read without a ContainsKey guard, so the record must contain
                 // that key.
-                uxApiVersion.SelectedValue = currentCrendentials.CredentialFields[apiVersion].ToString();
+                uxApiVersion.SelectedValue = currentCredentials.CredentialFields[apiVersion].ToString();
             }
             else
             {
@@ -519,9 +519,9 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
 
         /// <summary>
         /// Handles determining if the current credentials are not equal to the the values
-        /// that are in the UI and should have been propagated to the currentCrendentials object during OnPreRender
+        /// that are in the UI and should have been propagated to the currentCredentials object during OnPreRender
         /// </summary>
-        private bool IsCurrentCrendentialsModified()
+        private bool IsCurrentCredentialsModified()
         {
             // The record must have entries for email, password, token, business unit, API version,
             // update mode, consumer key and secret, because those are indexed directly. The
@@ -529,18 +529,18 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
             // first true operand, a missing key counts as modified and its indexer is never
             // reached. For example, an old record without IsSalesforceSandbox returns true even
             // when every input matches, so saving adds that key.
-            return currentCrendentials.CredentialFields[email].ToString() != uxEmail.Text
-                || currentCrendentials.CredentialFields[password].ToString() != uxPassword.Text
-                || currentCrendentials.CredentialFields[token].ToString() != uxToken.Text
-                || currentCrendentials.CredentialFields[pardotBusinessUnitId].ToString() != uxPardotBusinessUnitId.Text
-                || currentCrendentials.CredentialFields[apiVersion].ToString() != uxApiVersion.SelectedValue
-                || currentCrendentials.CredentialFields[updateEntity].ToString() != uxUpdateEntity.SelectedValue
-                || currentCrendentials.CredentialFields[consumerKey].ToString() != uxConsumerKey.Text
-                || currentCrendentials.CredentialFields[consumerSecret].ToString() != uxConsumerSecret.Text
-                || !currentCrendentials.CredentialFields.ContainsKey(salesforceAccountType)
-                || currentCrendentials.CredentialFields[salesforceAccountType].ToString() != uxSalesforceAccountType.SelectedValue
-                || !currentCrendentials.CredentialFields.ContainsKey(pardotAccountType)
-                || currentCrendentials.CredentialFields[pardotAccountType].ToString() != uxPardotAccountType.SelectedValue;
+            return currentCredentials.CredentialFields[email].ToString() != uxEmail.Text
+                || currentCredentials.CredentialFields[password].ToString() != uxPassword.Text
+                || currentCredentials.CredentialFields[token].ToString() != uxToken.Text
+                || currentCredentials.CredentialFields[pardotBusinessUnitId].ToString() != uxPardotBusinessUnitId.Text
+                || currentCredentials.CredentialFields[apiVersion].ToString() != uxApiVersion.SelectedValue
+                || currentCredentials.CredentialFields[updateEntity].ToString() != uxUpdateEntity.SelectedValue
+                || currentCredentials.CredentialFields[consumerKey].ToString() != uxConsumerKey.Text
+                || currentCredentials.CredentialFields[consumerSecret].ToString() != uxConsumerSecret.Text
+                || !currentCredentials.CredentialFields.ContainsKey(salesforceAccountType)
+                || currentCredentials.CredentialFields[salesforceAccountType].ToString() != uxSalesforceAccountType.SelectedValue
+                || !currentCredentials.CredentialFields.ContainsKey(pardotAccountType)
+                || currentCredentials.CredentialFields[pardotAccountType].ToString() != uxPardotAccountType.SelectedValue;
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
         {
             // A missing record counts as new only when an email has been entered. A
             // whitespace-only email does not count.
-            return currentCrendentials == null && !String.IsNullOrWhiteSpace(uxEmail.Text);
+            return currentCredentials == null && !String.IsNullOrWhiteSpace(uxEmail.Text);
         }
 
         #endregion
