@@ -25,7 +25,7 @@ namespace Episerver.Marketing.Connector.Pardot
             _authenticator = authenticator;
         }
 
-        List<ConnectorDataSource> _pardotDataBases;
+        List<ConnectorDataSource> _pardotDataSources;
 
         /// <summary>
         /// Field ids are list positions, so the id of a field changes if the order of the prospect
@@ -37,7 +37,7 @@ namespace Episerver.Marketing.Connector.Pardot
             var prospectDef = _pardotService.GetProspectDefinition(InstanceId);
             for (int i = 0; i < prospectDef.Count; i++)
             {
-                fields.Add(new Field { Id = i, Name = prospectDef[i].Key.ToString()});
+                fields.Add(new Field { Id = i, Name = prospectDef[i].Key});
             }
 
             return fields;
@@ -49,16 +49,16 @@ namespace Episerver.Marketing.Connector.Pardot
         /// </summary>
         public IEnumerable<ConnectorDataSource> GetDataSources()
         {
-            if (_pardotDataBases == null)
+            if (_pardotDataSources == null)
             {
-                _pardotDataBases = new List<ConnectorDataSource>()
+                _pardotDataSources = new List<ConnectorDataSource>()
                 {
                     // There is no concept of marketing test lists, sub-prospect entity or Dynamic Content Zone in pardot. Use the prospect business object for marketing tests.
                     new ConnectorDataSource { Id = 0, Name = "Prospect", SubmissionTargets = new List<SubmissionTarget>()},
                 };
             }
 
-            return _pardotDataBases;
+            return _pardotDataSources;
         }
 
         public EntityProfile GetEntity(ConnectorDataSource dataSource, string entityId)
@@ -103,9 +103,7 @@ namespace Episerver.Marketing.Connector.Pardot
                 return UpdateEntity(profile.Fields["id"], dataSource, entityFields);
             }
 
-            var id = _pardotService.SaveProspect(InstanceId, entityFields);
-
-            return id;
+            return _pardotService.SaveProspect(InstanceId, entityFields);
         }
 
         /// <summary>

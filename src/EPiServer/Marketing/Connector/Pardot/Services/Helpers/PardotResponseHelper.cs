@@ -66,7 +66,7 @@ namespace Episerver.Marketing.Connector.Pardot.Services.Helpers
             {
                 foreach (var prospectField in xDoc.Descendants("prospect").FirstOrDefault().Elements())
                 {
-                    prospectResults.Add(prospectField.Name.ToString(), prospectField.Value.ToString());    
+                    prospectResults.Add(prospectField.Name.ToString(), prospectField.Value);    
                 }
             }
             else
@@ -91,7 +91,7 @@ namespace Episerver.Marketing.Connector.Pardot.Services.Helpers
             {
                 foreach (var prospectField in xDoc.Descendants("prospect"))
                 {
-                    var prospectDictionary = prospectField.Elements().Select(v => new KeyValuePair<string, string>(v.Name.ToString(), v.Value.ToString())).ToList();
+                    var prospectDictionary = prospectField.Elements().Select(v => new KeyValuePair<string, string>(v.Name.ToString(), v.Value)).ToList();
                     // When a prospect has no email or id element, FirstOrDefault gives a default
                     // pair, so Email or Id is null.
                     var email = prospectDictionary.Where(x => x.Key == "email").FirstOrDefault().Value;
