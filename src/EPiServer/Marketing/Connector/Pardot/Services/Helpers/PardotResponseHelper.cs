@@ -145,8 +145,8 @@ namespace Episerver.Marketing.Connector.Pardot.Services.Helpers
                 ProcessErrors($"Pardot Error Code: {code}. Message: {message}");
             }
 
-            // Sorted by ordinal-free default string comparison of the key, so the prefixed
-            // checkbox and multi-select names group together apart from the plain ids.
+            // Sorted by the default, culture-sensitive string comparison of the key, so the
+            // prefixed checkbox and multi-select names group together apart from the plain ids.
             return customFields.OrderBy(x => x.Key).ToList();
         }
 

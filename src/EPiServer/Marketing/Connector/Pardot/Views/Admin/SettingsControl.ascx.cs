@@ -416,10 +416,10 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
             }
 
 
-            // Set text of all the labels and textboxes
+            // Set text of all the labels and textboxes. Captions are localized on every render,
+            // after the values are bound, so a failure earlier in SetData leaves them unset for
+            // that render.
             lblEmail.Text = LocalizationService.Current.GetString("/episerver/pardot/admin/email");
-            // Captions are localized on every render, after the values are bound, so a failure
-            // earlier in SetData leaves them unset for that render.
             lblPassword.Text = LocalizationService.Current.GetString("/episerver/pardot/admin/password");
             lblToken.Text = LocalizationService.Current.GetString("/episerver/pardot/admin/token");
             lblApiVersion.Text = LocalizationService.Current.GetString("/episerver/pardot/admin/apiVersion");
@@ -445,10 +445,9 @@ namespace Episerver.Marketing.Connector.Pardot.Views.Admin
             string requiredMessageFormat = "* " + required;
             string errorMessage;
 
-            // Reset labels back to normal
+            // Reset labels back to normal: markers from a previous attempt are reset to a bare "*"
+            // before the fields are checked again.
             uxConnectorNameRequired.Text = "*";
-            // Markers from a previous attempt are reset to a bare "*" before the fields are
-            // checked again.
             emailRequired.Text = "*";
             passwordRequired.Text = "*";
             tokenRequired.Text = "*";
